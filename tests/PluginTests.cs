@@ -31,4 +31,55 @@ public class PluginTests : HostTest
         Host = null;
         Assert.False(Harmony.HasAnyPatches(Plugin.GUID));
     }
+    [Fact]
+    public void HotkeyNeedsItsModifierAndIsIgnoredWhileTypingOrSetToNone()
+    {
+        PressHotkey(KeyCode.P);
+        Chat.instance.m_hasFocus = true;
+        PressHotkey(KeyCode.LeftShift, KeyCode.P);
+        Assert.True(Plugin.ShowOverlay.Value);
+        Chat.instance.m_hasFocus = false;
+        PressHotkey(KeyCode.LeftShift, KeyCode.P);
+        Assert.False(Plugin.ShowOverlay.Value);
+        Assert.Contains("Portal overlay: off", Output.ToString());
+        Plugin.ToggleKey.Value = new KeyboardShortcut(KeyCode.None);
+        PressHotkey(KeyCode.LeftShift, KeyCode.P);
+        Assert.False(Plugin.ShowOverlay.Value);
+    }
+    [Fact]
+    public void MapRowSitsAboveThePublicRowAndFollowsTheOverlay()
+    {
+        Host.Frame();
+        var row = Host.Map.m_largeRoot.GetComponentsInChildren<RectTransform>().Single(t => t.name == "PortalSkidmarks_Toggle");
+        var publicRow = (RectTransform)Host.Map.m_publicPosition.transform.parent;
+        Assert.Equal("Portals", row.GetComponentInChildren<TMP_Text>().text);
+        Assert.True(row.position.y + row.rect.yMin > publicRow.position.y + publicRow.rect.yMax);
+        var toggle = row.GetComponentInChildren<Toggle>();
+        toggle.isOn = false;
+        Assert.False(Plugin.ShowOverlay.Value);
+        PressHotkey(KeyCode.LeftShift, KeyCode.P);
+        Assert.True(toggle.isOn);
+        var y = row.position.y;
+        Plugin.MapToggleOffset.Value = new Vector2(0f, 20f);
+        Host.Frame();
+        Assert.Equal(y + 20f, row.position.y, 3);
+    }
+    [Fact]
+    public void ConsoleCommandSetsTheOverlayAndExplainsAWrongWord()
+    {
+        Console.instance.TryRunCommand("portals off");
+        Assert.False(Plugin.ShowOverlay.Value);
+        Console.instance.TryRunCommand("portals");
+        Console.instance.TryRunCommand("portals maybe");
+        Assert.True(Plugin.ShowOverlay.Value);
+        Assert.Contains("Usage: portals [on|off]", Output.ToString());
+    }
+    [Fact]
+    public void OverlayStateSurvivesARestart()
+    {
+        Console.instance.TryRunCommand("portals off");
+        Host.Dispose();
+        Host = new Host();
+        Assert.False(Plugin.ShowOverlay.Value);
+    }
 }

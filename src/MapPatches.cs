@@ -1,0 +1,27 @@
+using HarmonyLib;
+
+namespace PortalSkidmarks;
+
+/// <summary>Runs the plugin's map work in the map's own frame and teardown.</summary>
+internal static class MapPatches
+{
+    [HarmonyPatch(typeof(Minimap), "Update")]
+    private static class Minimap_Update_Patch
+    {
+        private static void Postfix(Minimap __instance)
+        {
+            OverlayToggle.Tick(__instance);
+        }
+    }
+
+
+    [HarmonyPatch(typeof(Minimap), "OnDestroy")]
+    private static class Minimap_OnDestroy_Patch
+    {
+        private static void Postfix()
+        {
+            OverlayToggle.OnMinimapDestroyed();
+            MapTooltip.Reset();
+        }
+    }
+}
