@@ -82,4 +82,39 @@ public class PluginTests : HostTest
         Host = new Host();
         Assert.False(Plugin.ShowOverlay.Value);
     }
+    [Fact]
+    public void ServerSendsThePortalsWhenTheyChangeOrAPeerJoins()
+    {
+        var sends = 0;
+        ZRoutedRpc.instance.Register<ZPackage>(Rpc, (sender, pkg) => sends++);
+        var portals = AddWorld();
+        Run(6f);
+        Assert.Equal(1, sends);
+        Assert.Equal(new[] { "home", "home", "mine" }, PortalSync.Current.Portals.Select(p => p.Tag));
+        portals[2].Set(ZDOVars.s_tag, "cave");
+        Run(6f);
+        Assert.Equal(2, sends);
+        Host.Net.m_peers.Add(new ZNetPeer { m_uid = 7L });
+        Run(6f);
+        Assert.Equal(3, sends);
+    }
+    [Fact]
+    public void PackageOfAnotherFormatIsIgnored()
+    {
+        AddWorld();
+        Host.Frame();
+        var pkg = new ZPackage();
+        pkg.Write(PortalSnapshot.FormatVersion + 1);
+        pkg.Write(0);
+        ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rpc, pkg);
+        Assert.Equal(3, PortalSync.Current.Portals.Count);
+    }
+    [Fact]
+    public void FingerprintDoesNotDependOnTheListOrder()
+    {
+        AddWorld();
+        var fingerprint = PortalSnapshot.FromWorld().Fingerprint;
+        ZDOMan.instance.m_portals.Reverse();
+        Assert.Equal(fingerprint, PortalSnapshot.FromWorld().Fingerprint);
+    }
 }
