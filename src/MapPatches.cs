@@ -8,9 +8,11 @@ internal static class MapPatches
     [HarmonyPatch(typeof(Minimap), "Update")]
     private static class Minimap_Update_Patch
     {
+        /// <summary>The toggle runs first, so a flip made this frame already shows in the overlay.</summary>
         private static void Postfix(Minimap __instance)
         {
             OverlayToggle.Tick(__instance);
+            PortalOverlay.Draw(__instance);
         }
     }
 
@@ -22,6 +24,7 @@ internal static class MapPatches
         {
             OverlayToggle.OnMinimapDestroyed();
             MapTooltip.Reset();
+            PortalOverlay.Reset();
         }
     }
 }

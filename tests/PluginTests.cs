@@ -117,4 +117,69 @@ public class PluginTests : HostTest
         ZDOMan.instance.m_portals.Reverse();
         Assert.Equal(fingerprint, PortalSnapshot.FromWorld().Fingerprint);
     }
+    [Fact]
+    public void DrawsALinePerPairAndAMarkerPerPortalAtTheMapsZoom()
+    {
+        AddWorld();
+        Plugin.LineThickness.Value = 5f;
+        Host.Frame();
+        var line = Assert.Single(Parts(Large, "Line"));
+        var markers = Parts(Large, "Marker");
+        Assert.Equal(3, markers.Length);
+        // 5000 by 2500 world units apart, on a 1000 wide image of the 16384 unit texture.
+        Assert.Equal(341.2f, line.rectTransform.sizeDelta.x, 1);
+        Assert.Equal(5f, line.rectTransform.sizeDelta.y);
+        Assert.Equal(0.2f, line.color.a);
+        Assert.Equal((line.color.r, line.color.g), (markers[0].color.r, markers[0].color.g));
+        Assert.NotEqual((line.color.r, line.color.g), (markers[2].color.r, markers[2].color.g));
+        Large.uvRect = new Rect(0.25f, 0.25f, 0.5f, 0.5f);
+        Plugin.LineColorMode.Value = Plugin.ColorMode.Single;
+        Host.Frame();
+        Assert.Equal(682.4f, line.rectTransform.sizeDelta.x, 1);
+        Assert.Equal(new Color(0.35f, 0.85f, 1f, 0.2f), line.color);
+        Host.Map.m_mode = Minimap.MapMode.Small;
+        Plugin.ShowOnMinimap.Value = true;
+        Host.Frame();
+        Assert.Empty(Parts(Large, "Line"));
+        Assert.Single(Parts(Host.Map.m_mapImageSmall, "Line"));
+    }
+    [Fact]
+    public void HoverLightsThePairAndNamesIt()
+    {
+        AddWorld();
+        Host.Frame();
+        var line = Parts(Large, "Line")[0];
+        var markers = Parts(Large, "Marker");
+        Input.mousePosition = markers[2].rectTransform.position;
+        Host.Frame();
+        Assert.Equal(new[] { 0.2f, 0.2f, 1f }, markers.Select(m => m.color.a));
+        Assert.Contains("mine", Texts);
+        Input.mousePosition = line.rectTransform.position;
+        Host.Frame();
+        Assert.Equal(new[] { 1f, 1f, 0.2f, 1f }, markers.Append(line).Select(m => m.color.a));
+        Assert.Contains("home", Texts);
+        Input.mousePosition = new Vector3(5000f, 5000f, 0f);
+        Host.Frame();
+        Assert.DoesNotContain("home", Texts);
+        Assert.Equal(0.2f, line.color.a);
+    }
+    [Fact]
+    public void SwitchesOffHideTheOverlayAndStopSending()
+    {
+        var sends = 0;
+        ZRoutedRpc.instance.Register<ZPackage>(Rpc, (sender, pkg) => sends++);
+        var portals = AddWorld();
+        Host.Frame();
+        Input.mousePosition = Parts(Large, "Marker")[0].rectTransform.position;
+        Plugin.ShowOverlay.Value = false;
+        Host.Frame();
+        Assert.Empty(Parts(Large, "Marker"));
+        Assert.DoesNotContain("home", Texts);
+        Plugin.ShowOverlay.Value = true;
+        Plugin.Enabled.Value = false;
+        portals[0].Set(ZDOVars.s_tag, "away");
+        Run(6f);
+        Assert.Empty(Parts(Large, "Marker"));
+        Assert.Equal(1, sends);
+    }
 }
