@@ -8,11 +8,12 @@ internal static class MapPatches
     [HarmonyPatch(typeof(Minimap), "Update")]
     private static class Minimap_Update_Patch
     {
-        /// <summary>The toggle runs first, so a flip made this frame already shows in the overlay.</summary>
+        /// <summary>The toggle runs first, so a flip made this frame already shows in the overlay and pins.</summary>
         private static void Postfix(Minimap __instance)
         {
             OverlayToggle.Tick(__instance);
             PortalOverlay.Draw(__instance);
+            PortalPins.Sync(__instance);
         }
     }
 
@@ -25,6 +26,7 @@ internal static class MapPatches
             OverlayToggle.OnMinimapDestroyed();
             MapTooltip.Reset();
             PortalOverlay.Reset();
+            PortalPins.Reset();
         }
     }
 }

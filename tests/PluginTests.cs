@@ -31,6 +31,7 @@ public class PluginTests : HostTest
         Host = null;
         Assert.False(Harmony.HasAnyPatches(Plugin.GUID));
     }
+
     [Fact]
     public void HotkeyNeedsItsModifierAndIsIgnoredWhileTypingOrSetToNone()
     {
@@ -46,6 +47,7 @@ public class PluginTests : HostTest
         PressHotkey(KeyCode.LeftShift, KeyCode.P);
         Assert.False(Plugin.ShowOverlay.Value);
     }
+
     [Fact]
     public void MapRowSitsAboveThePublicRowAndFollowsTheOverlay()
     {
@@ -64,6 +66,7 @@ public class PluginTests : HostTest
         Host.Frame();
         Assert.Equal(y + 20f, row.position.y, 3);
     }
+
     [Fact]
     public void ConsoleCommandSetsTheOverlayAndExplainsAWrongWord()
     {
@@ -74,6 +77,7 @@ public class PluginTests : HostTest
         Assert.True(Plugin.ShowOverlay.Value);
         Assert.Contains("Usage: portals [on|off]", Output.ToString());
     }
+
     [Fact]
     public void OverlayStateSurvivesARestart()
     {
@@ -82,6 +86,7 @@ public class PluginTests : HostTest
         Host = new Host();
         Assert.False(Plugin.ShowOverlay.Value);
     }
+
     [Fact]
     public void ServerSendsThePortalsWhenTheyChangeOrAPeerJoins()
     {
@@ -98,6 +103,7 @@ public class PluginTests : HostTest
         Run(6f);
         Assert.Equal(3, sends);
     }
+
     [Fact]
     public void PackageOfAnotherFormatIsIgnored()
     {
@@ -109,6 +115,7 @@ public class PluginTests : HostTest
         ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rpc, pkg);
         Assert.Equal(3, PortalSync.Current.Portals.Count);
     }
+
     [Fact]
     public void FingerprintDoesNotDependOnTheListOrder()
     {
@@ -117,6 +124,7 @@ public class PluginTests : HostTest
         ZDOMan.instance.m_portals.Reverse();
         Assert.Equal(fingerprint, PortalSnapshot.FromWorld().Fingerprint);
     }
+
     [Fact]
     public void DrawsALinePerPairAndAMarkerPerPortalAtTheMapsZoom()
     {
@@ -143,6 +151,7 @@ public class PluginTests : HostTest
         Assert.Empty(Parts(Large, "Line"));
         Assert.Single(Parts(Host.Map.m_mapImageSmall, "Line"));
     }
+
     [Fact]
     public void HoverLightsThePairAndNamesIt()
     {
@@ -163,6 +172,24 @@ public class PluginTests : HostTest
         Assert.DoesNotContain("home", Texts);
         Assert.Equal(0.2f, line.color.a);
     }
+
+    [Fact]
+    public void PinsFollowThePortalsAndSettingsAndLeaveThePlayersOwn()
+    {
+        Host.Map.AddPin(Vector3.zero, Minimap.PinType.Icon4, "my base", true, false);
+        AddWorld();
+        Host.Frame();
+        Host.Frame();
+        Assert.Equal(new[] { "my base", "home", "home", "mine (no link)" }, Host.Map.m_pins.Select(p => p.m_name));
+        Assert.DoesNotContain(Host.Map.m_pins.Skip(1), p => p.m_save);
+        Plugin.ShowUnconnectedPins.Value = false;
+        Host.Frame();
+        Assert.Equal(new[] { "my base", "home", "home" }, Host.Map.m_pins.Select(p => p.m_name));
+        Plugin.ShowOverlay.Value = false;
+        Host.Frame();
+        Assert.Equal(new[] { "my base" }, Host.Map.m_pins.Select(p => p.m_name));
+    }
+
     [Fact]
     public void SwitchesOffHideTheOverlayAndStopSending()
     {
