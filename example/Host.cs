@@ -26,8 +26,10 @@ public sealed class Host : IDisposable
         Map.m_mode = Minimap.MapMode.Large;
     }
 
-    /// <summary>A portal of the world, linked to the portal with id target, or to none with 0.</summary>
-    public ZDO AddPortal(uint id, float x, float z, string tag, uint target = 0u)
+    /// <summary>Two portals linked under "home" (ids 1 and 2) and an unlinked one, "mine".</summary>
+    public ZDO[] AddWorld() => new[] { AddPortal(1, -2000f, 1000f, "home", 2), AddPortal(2, 3000f, -1500f, "home", 1), AddPortal(3, 500f, 2500f, "mine") };
+
+    private static ZDO AddPortal(uint id, float x, float z, string tag, uint target = 0u)
     {
         var zdo = new ZDO(new ZDOID(1L, id), new Vector3(x, 0f, z));
         zdo.Set(ZDOVars.s_tag, tag);

@@ -6,9 +6,7 @@ using UnityEngine.UI;
 
 using (var host = new Host())
 {
-    host.AddPortal(1, -2000f, 1000f, "home", 2);
-    host.AddPortal(2, 3000f, -1500f, "home", 1);
-    host.AddPortal(3, 500f, 2500f, "mine");
+    host.AddWorld();
     for (var i = 0; i < 60; i++)
     {
         host.Frame();

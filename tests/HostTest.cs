@@ -30,12 +30,6 @@ public abstract class HostTest : IDisposable
 
     public void Dispose() => Host?.Dispose();
 
-    /// <summary>Two portals linked under "home" (ids 1 and 2) and an unlinked one, "mine".</summary>
-    protected ZDO[] AddWorld() => new[]
-    {
-        Host.AddPortal(1, -2000f, 1000f, "home", 2), Host.AddPortal(2, 3000f, -1500f, "home", 1), Host.AddPortal(3, 500f, 2500f, "mine")
-    };
-
     protected void Run(float seconds)
     {
         for (var t = 0f; t < seconds; t += 0.5f)

@@ -92,7 +92,7 @@ public class PluginTests : HostTest
     {
         var sends = 0;
         ZRoutedRpc.instance.Register<ZPackage>(Rpc, (sender, pkg) => sends++);
-        var portals = AddWorld();
+        var portals = Host.AddWorld();
         Run(6f);
         Assert.Equal(1, sends);
         Assert.Equal(new[] { "home", "home", "mine" }, PortalSync.Current.Portals.Select(p => p.Tag));
@@ -107,7 +107,7 @@ public class PluginTests : HostTest
     [Fact]
     public void PackageOfAnotherFormatIsIgnored()
     {
-        AddWorld();
+        Host.AddWorld();
         Host.Frame();
         var pkg = new ZPackage();
         pkg.Write(PortalSnapshot.FormatVersion + 1);
@@ -119,7 +119,7 @@ public class PluginTests : HostTest
     [Fact]
     public void FingerprintDoesNotDependOnTheListOrder()
     {
-        AddWorld();
+        Host.AddWorld();
         var fingerprint = PortalSnapshot.FromWorld().Fingerprint;
         ZDOMan.instance.m_portals.Reverse();
         Assert.Equal(fingerprint, PortalSnapshot.FromWorld().Fingerprint);
@@ -128,7 +128,7 @@ public class PluginTests : HostTest
     [Fact]
     public void DrawsALinePerPairAndAMarkerPerPortalAtTheMapsZoom()
     {
-        AddWorld();
+        Host.AddWorld();
         Plugin.LineThickness.Value = 5f;
         Host.Frame();
         var line = Assert.Single(Parts(Large, "Line"));
@@ -155,7 +155,7 @@ public class PluginTests : HostTest
     [Fact]
     public void HoverLightsThePairAndNamesIt()
     {
-        AddWorld();
+        Host.AddWorld();
         Host.Frame();
         var line = Parts(Large, "Line")[0];
         var markers = Parts(Large, "Marker");
@@ -171,13 +171,17 @@ public class PluginTests : HostTest
         Host.Frame();
         Assert.DoesNotContain("home", Texts);
         Assert.Equal(0.2f, line.color.a);
+        Plugin.ShowTooltip.Value = false;
+        Input.mousePosition = line.rectTransform.position;
+        Host.Frame();
+        Assert.DoesNotContain("home", Texts);
     }
 
     [Fact]
     public void PinsFollowThePortalsAndSettingsAndLeaveThePlayersOwn()
     {
         Host.Map.AddPin(Vector3.zero, Minimap.PinType.Icon4, "my base", true, false);
-        AddWorld();
+        Host.AddWorld();
         Host.Frame();
         Host.Frame();
         Assert.Equal(new[] { "my base", "home", "home", "mine (no link)" }, Host.Map.m_pins.Select(p => p.m_name));
@@ -188,6 +192,10 @@ public class PluginTests : HostTest
         Plugin.ShowOverlay.Value = false;
         Host.Frame();
         Assert.Equal(new[] { "my base" }, Host.Map.m_pins.Select(p => p.m_name));
+        Plugin.ShowOverlay.Value = true;
+        Plugin.ShowPortalPins.Value = false;
+        Host.Frame();
+        Assert.Single(Host.Map.m_pins);
     }
 
     [Fact]
@@ -195,7 +203,7 @@ public class PluginTests : HostTest
     {
         var sends = 0;
         ZRoutedRpc.instance.Register<ZPackage>(Rpc, (sender, pkg) => sends++);
-        var portals = AddWorld();
+        var portals = Host.AddWorld();
         Host.Frame();
         Input.mousePosition = Parts(Large, "Marker")[0].rectTransform.position;
         Plugin.ShowOverlay.Value = false;
