@@ -78,7 +78,7 @@ public class Minimap : MonoBehaviour
 
 public class Localize : MonoBehaviour { }
 public class UIGamePad : MonoBehaviour { public GameObject m_hint; }
-public class MessageHud { public enum MessageType { TopLeft, Center } }
+public class MessageHud { public enum MessageType { TopLeft } }
 
 public class Player : MonoBehaviour
 {
