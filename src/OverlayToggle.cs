@@ -413,7 +413,7 @@ public static class OverlayToggle
                     "on" or "true" or "show" or "1" => true,
                     "off" or "false" or "hide" or "0" => false,
                     "" => !OverlayToggle.Visible,
-                    _ => (bool?)null,
+                    _ => null,
                 };
                 if (target == null)
                 {
