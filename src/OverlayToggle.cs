@@ -18,7 +18,7 @@ namespace PortalSkidmarks;
 public static class OverlayToggle
 {
     /// <summary>
-    /// Name given to the cloned row object, which also shows up in the log path.
+    /// Name given to the cloned row object.
     /// </summary>
     private const string ToggleName = "PortalSkidmarks_Toggle";
     /// <summary>
@@ -153,7 +153,7 @@ public static class OverlayToggle
             {
                 // On failure CreateMapRow turns ShowMapToggle off, so the check above returns
                 // early from then on.
-                return; // logged once inside; no point retrying every frame
+                return;
             }
         }
         var visible = Plugin.ShowMapToggle.Value;
@@ -256,7 +256,7 @@ public static class OverlayToggle
             _mapToggle = null;
             _mapRow = null;
             // Turning the setting off also hides the row option and stops further attempts.
-            Plugin.ShowMapToggle.Value = false; // no (working) map row, so don't keep advertising one
+            Plugin.ShowMapToggle.Value = false;
             return false;
         }
     }

@@ -30,7 +30,7 @@ public sealed class PortalSnapshot
     public static PortalSnapshot FromWorld()
     {
         var snapshot = new PortalSnapshot();
-        // Without a ZDO manager the snapshot is empty, with fingerprint 17.
+        // Without a ZDO manager the snapshot is empty, with fingerprint 0.
         if (ZDOMan.instance == null)
         {
             return snapshot;
